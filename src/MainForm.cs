@@ -934,7 +934,7 @@ namespace AutoUpdate
                 MEXLable checkbox = FindCADCheckBox(cadhkey.Name);
                 if (checkbox != null)
                 {
-                    if (is_installed.State == StateUpdate.OK && is_addon_installed.State == StateUpdate.OK)
+                    if (is_installed.State == ResultState.OK && is_addon_installed.State == ResultState.OK)
                     {
                         if (is_installed.Value == true && is_addon_installed.Value == false)
                         {
@@ -968,7 +968,7 @@ namespace AutoUpdate
             foreach (Config.CADVersionHKEY cadhkey in Config.Instance.CADVersion)
             {
                 Result<List<UpdateEnv.ProgEnv>> result = UpdateEnv.Instance.GetCADAddonEnv(cadhkey.Name);
-                if (result.State == StateUpdate.OK)
+                if (result.State == ResultState.OK)
                 {
                     foreach (UpdateEnv.ProgEnv env in result.Value)
                     {
@@ -1147,7 +1147,7 @@ namespace AutoUpdate
                     if (ift.GetType().Equals(typeof(UpdateTask)))
                     {
                         UpdateTask task = ift as UpdateTask;
-                        if (task.TaskType == default(TASK_TYPE))
+                        if (task.TaskType == default(Config.TaskConfig.TaskType))
                         {
                             int index = dgvTask.Rows.Add();
                             dgvTask.Rows[index].Selected = false;
@@ -1170,7 +1170,7 @@ namespace AutoUpdate
                         ParallelTask ptask = ift as ParallelTask;
                         for(int i = 0; i < ptask.Count; i++)
                         {
-                            if(ptask[i].TaskType == default(TASK_TYPE))
+                            if(ptask[i].TaskType == default(Config.TaskConfig.TaskType))
                             {
                                 int index = dgvTask.Rows.Add();
                                 dgvTask.Rows[index].Selected = false;
@@ -1232,18 +1232,20 @@ namespace AutoUpdate
             picture.BackColor = Color.Transparent;
 
             int x, y, lastcellx, ALIGN_WIDTH_OF_ROW;
+            // Mono never sets FirstDisplayedCell; the first shown row and column give the same cell.
+            DataGridViewCell first = dgvTask.FirstDisplayedCell ?? dgvTask[dgvTask.FirstDisplayedScrollingColumnIndex, dgvTask.FirstDisplayedScrollingRowIndex];
 
-            x = dgvTask.FirstDisplayedCell.ContentBounds.X - dgvTask.FirstDisplayedScrollingColumnHiddenWidth;
+            x = first.ContentBounds.X - dgvTask.FirstDisplayedScrollingColumnHiddenWidth;
             // Row top in grid pixels, worked through: header 25, content Y 0, first shown row 2,
             // row height 23 gives y = 25 - 46 = -21. Row 3 then sits at -21 + 69 = 48, and the
             // image top is 48 + (23 - 16) / 2 = 51. This assumes every row has the same height as
             // this one.
-            y = dgvTask.FirstDisplayedCell.ContentBounds.Y + dgvTask.ColumnHeadersHeight - dgvTask.FirstDisplayedScrollingRowIndex * row.Height;
+            y = first.ContentBounds.Y + dgvTask.ColumnHeadersHeight - dgvTask.FirstDisplayedScrollingRowIndex * row.Height;
             lastcellx = x;
             // Adds the widths of the shown columns before the status column, giving the status
             // cell's left edge. With a 100-wide status column the image is inset by (100 - 16) / 2
             // = 42.
-            for (int i = dgvTask.FirstDisplayedCell.ColumnIndex; i < TASK_STATUS_COL; i++)
+            for (int i = first.ColumnIndex; i < TASK_STATUS_COL; i++)
             {
                 lastcellx = lastcellx + row.Cells[i].Size.Width;
             }
@@ -1302,6 +1304,8 @@ namespace AutoUpdate
 
         private void OnRefreshStatus(object item, TaskStatus status, string message)
         {
+            // The task threads report here; the controls are updated on the UI thread.
+            if (InvokeRequired) { Invoke(new fnRefreshStatus(OnRefreshStatus), item, status, message); return; }
             WriteLog(message);
             lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
             if (item != null)
@@ -1771,13 +1775,13 @@ namespace AutoUpdate
                     checkbox.Visible = false;
                     continue;
                 }
-                if(is_installed.State == StateUpdate.OK && is_installed.Value == true)
+                if(is_installed.State == ResultState.OK && is_installed.Value == true)
                 {
                     checkbox.Visible = true;
                     checkbox.Left = left;
                     checkbox.Top = current_top;
                     visible = true;
-                    if (is_addon_installed.State == StateUpdate.OK && is_addon_installed.Value == true)
+                    if (is_addon_installed.State == ResultState.OK && is_addon_installed.Value == true)
                     {
                         checkbox.Enabled = true;
                         // TabIndex 99 marks "add-on already installed" and is read back by

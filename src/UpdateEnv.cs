@@ -312,7 +312,7 @@ namespace AutoUpdate
             else
             {
                 //64 system
-                if (prog.CoreType == Config.ProgConfig.CAD_TYPE.TYPE_64BIT)
+                if (prog.CoreType == Config.ProgConfig.CoreDigital.Core_64bit)
                 {
                     //64
                     progUID = string.Format("{0}{1}", Config.Instance.x64Installer, prog.UID);

@@ -247,7 +247,7 @@ namespace AutoUpdate
                     }
                     else
                     {
-                        if (prog.CoreType == Config.ProgConfig.ProgCoreType.X64)
+                        if (prog.CoreType == Config.ProgConfig.CoreDigital.Core_64bit)
                         {
                             result.Value.RegistryPath = string.Format(@"{0}{1}", Config.Instance.x64Installer, prog.UID);
                         }
