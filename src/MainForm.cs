@@ -1304,8 +1304,10 @@ namespace AutoUpdate
 
         private void OnRefreshStatus(object item, TaskStatus status, string message)
         {
-            // The task threads report here; the controls are updated on the UI thread.
+            // The task threads report here; the controls are updated on the UI thread, unless the
+            // window has closed meanwhile (Mono's DoEvents would take the closing's quit message).
             if (InvokeRequired) { Invoke(new fnRefreshStatus(OnRefreshStatus), item, status, message); return; }
+            if (IsDisposed) { return; }
             WriteLog(message);
             lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
             if (item != null)

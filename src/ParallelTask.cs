@@ -55,6 +55,8 @@ namespace AutoUpdate
             // The event starts signaled. Resetting it makes WaitOne block until every child has
             // reported a final status.
             m_CompletedEvent.Reset();
+            // A new run counts its children's reports from zero.
+            CompletedTaskCount = 0;
 
             foreach (UpdateTask task in m_Tasks)
             {

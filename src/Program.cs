@@ -30,7 +30,6 @@ namespace AutoUpdate
             // MainForm.OnLoad falls back to en-US for a language that language.xml lacks.
             CurrentLanguage = CultureInfo.CurrentUICulture.Name;
 
-            // The program's folder, which ends with a separator.
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             Result<bool> result = Config.Instance.ReadConfigFile(Path.Combine(folder, "config.xml"));
             if (result.State == ResultState.NG)
@@ -46,8 +45,8 @@ namespace AutoUpdate
                 return;
             }
 
-            // UpdateTaskManage appends file names to the working folder.
-            UpdateEnv.Instance.WorkingFolder = folder;
+            // UpdateTaskManage appends file names to the working folder, so it ends with a separator.
+            UpdateEnv.Instance.WorkingFolder = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             UpdateEnv.Instance.Initialize();
 
             Application.Run(new MainForm());

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AutoUpdate;
 using Xunit;
+using static AutoUpdate.Tests.Harness;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -125,7 +126,7 @@ namespace AutoUpdate.Tests
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             Config.Instance.ReadConfigFile(Path.Combine(folder, "config.xml"));
             Language.Instance.LoadL18Resource(Path.Combine(folder, "language.xml"));
-            UpdateEnv.Instance.WorkingFolder = folder;
+            UpdateEnv.Instance.WorkingFolder = folder.TrimEnd('/') + "/";
             UpdateEnv.Instance.Initialize();
         }
     }
@@ -171,12 +172,26 @@ namespace AutoUpdate.Tests
         }
 
         /// <summary>
-        /// Waits for a shown window of the given type, presses its button with the given text
-        /// and returns the window's texts.
+        /// Waits for a shown window of the given type (e.g. Mono's MessageBoxForm) and runs f on
+        /// its thread.
+        /// </summary>
+        public T Window<T>(string type, Func<Form, string, T> f, string arg = null)
+        {
+            return (T)m_Driver.Window(type, f, arg);
+        }
+
+        /// <summary>
+        /// Presses the button with the given text in a shown window of the given type and
+        /// returns the window's texts.
         /// </summary>
         public string Answer(string type, string button)
         {
-            return m_Driver.Answer(type, button);
+            return Window(type, (box, text) =>
+            {
+                string texts = Get<string>(box, "msgbox_text") + "|" + string.Join("|", box.Controls.Cast<Control>().Select(c => c.Text));
+                box.Controls.Cast<Control>().OfType<Button>().First(b => b.Text == text).PerformClick();
+                return texts;
+            }, button);
         }
 
         public bool IsClosed
@@ -228,17 +243,12 @@ namespace AutoUpdate.Tests
             m_Form.BeginInvoke(f, m_Form, arg);
         }
 
-        public string Answer(string type, string button)
+        public object Window(string type, Delegate f, string arg)
         {
             Form box = null;
-            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type && f.Visible)) != null);
+            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f1 => f1.GetType().Name == type && f1.Visible)) != null);
             Thread.Sleep(300);
-            return (string)box.Invoke(new Func<string>(() =>
-            {
-                string text = Harness.Get<string>(box, "msgbox_text") + "|" + string.Join("|", box.Controls.Cast<Control>().Select(c => c.Text));
-                box.Controls.Cast<Control>().OfType<Button>().First(b => b.Text == button).PerformClick();
-                return text;
-            }));
+            return box.Invoke(f, box, arg);
         }
 
         public bool IsClosed
@@ -258,16 +268,28 @@ namespace AutoUpdate.Tests
             {
                 Program.RunningThread1.Abort();
             }
-            if (m_Thread.IsAlive)
+            if (m_Form.IsHandleCreated)
             {
                 m_Form.BeginInvoke(new Action(m_Form.Close));
-                m_Thread.Join(10000);
             }
+            m_Thread.Join(10000);
         }
     }
 
     public static class Harness
     {
+        /// <summary>
+        /// A folder for PATH with an xdg-open that records what it is asked to open in opened.txt.
+        /// </summary>
+        public static string Opener()
+        {
+            string opener = Path.Combine(Path.GetTempPath(), "open-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(opener);
+            File.WriteAllText(Path.Combine(opener, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"$(dirname \"$0\")/opened.txt\"\n");
+            Process.Start("chmod", "+x " + Path.Combine(opener, "xdg-open")).WaitForExit();
+            return opener;
+        }
+
         public static T Get<T>(object o, string name)
         {
             for (Type t = o.GetType(); t != null; t = t.BaseType)
