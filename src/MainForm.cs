@@ -360,7 +360,7 @@ namespace AutoUpdate
             this.lbNoFoundVer.Font = new System.Drawing.Font("微软雅黑", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
             this.lbNoFoundVer.Location = new System.Drawing.Point(2, 237);
             this.lbNoFoundVer.Name = "lbNoFoundVer";
-            this.lbNoFoundVer.Size = new System.Drawing.Size(400, 17);
+            this.lbNoFoundVer.Size = new System.Drawing.Size(400, 19);
             this.lbNoFoundVer.TabIndex = 23;
             this.lbNoFoundVer.Text = "未找到匹配版本: Mold EX-Press Mold 3.0";
             this.lbNoFoundVer.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
@@ -369,9 +369,9 @@ namespace AutoUpdate
             // lnkFirst
             // 
             this.lnkFirst.Font = new System.Drawing.Font("微软雅黑", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            this.lnkFirst.Location = new System.Drawing.Point(2, 255);
+            this.lnkFirst.Location = new System.Drawing.Point(2, 256);
             this.lnkFirst.Name = "lnkFirst";
-            this.lnkFirst.Size = new System.Drawing.Size(400, 17);
+            this.lnkFirst.Size = new System.Drawing.Size(400, 19);
             this.lnkFirst.TabIndex = 24;
             this.lnkFirst.TabStop = true;
             this.lnkFirst.Text = "点击申请";
@@ -819,7 +819,7 @@ namespace AutoUpdate
             }
             lnkFirst.Text                       = Language.Instance.GetLanguage("MF_INSTALL_3.0", lang);
             // The link target is localized, so the link is rebuilt on every language change.
-            LinkLabel.Link link                 = new LinkLabel.Link();
+            LinkLabel.Link link                 = new LinkLabel.Link(0, lnkFirst.Text.Length);
             link.LinkData                       = Language.Instance.GetLanguage("MF_LINK_ADDRESS", lang);
             lnkFirst.Links.Clear();
             lnkFirst.Links.Add(link);

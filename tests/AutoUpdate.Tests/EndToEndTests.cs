@@ -31,6 +31,7 @@ namespace AutoUpdate.Tests
                 };
                 Process.StartInfo.EnvironmentVariables["PATH"] = path + Environment.GetEnvironmentVariable("PATH");
                 Process.StartInfo.EnvironmentVariables["XDG_DATA_HOME"] = data ?? Path.GetTempPath();
+                Process.StartInfo.EnvironmentVariables.Remove("HKLM_ROOT");
                 Process.OutputDataReceived += (s, e) => { lock (m_Output) { m_Output.AppendLine(e.Data); } };
                 Process.ErrorDataReceived += (s, e) => { lock (m_Output) { m_Output.AppendLine(e.Data); } };
                 string[] before = Xdotool("search --name \"AutoUpdate Tool\"").Split('\n');
