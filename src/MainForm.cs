@@ -1382,7 +1382,9 @@ namespace AutoUpdate
             // suppresses the close prompt in OnFormClosing.
             while (checknx == 0)
             {
-                Process[] processes = Process.GetProcesses();
+                // Under Mono the name of a process from GetProcesses is read on demand and throws
+                // once that process has exited; GetProcessesByName reads the names as it lists.
+                Process[] processes = Process.GetProcessesByName(nx_installerprocess);
                 foreach (Process process in processes)
                 {
                     if (process.ProcessName == nx_installerprocess)

@@ -100,7 +100,8 @@ namespace AutoUpdate.Tests
                 string installed = Path.Combine(app.Folder, "app", "installed.txt");
                 app.Click(200, 281);    // AutoCAD
                 app.Click(330, 514);    // Update
-                Until(() => Lines(installed).Length == 4);
+                Until(() => Lines(installed).Length == 4 || app.Process.HasExited);
+                Assert.True(Lines(installed).Length == 4, string.Join("\n", Lines(installed)) + "\n" + app.Output);
                 // The completion message, then the program exits.
                 for (int i = 0; i < 30 && !app.Process.HasExited; i++)
                 {

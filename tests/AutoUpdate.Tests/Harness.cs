@@ -262,7 +262,7 @@ namespace AutoUpdate.Tests
             if (Program.RunningThread != null)
             {
                 Program.RunningThread.Abort();
-                Program.RunningThread.Join();
+                Program.RunningThread.Join(10000);
             }
             if (Program.RunningThread1 != null)
             {
