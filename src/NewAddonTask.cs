@@ -39,19 +39,22 @@ namespace AutoUpdate
         /// </summary>
         protected virtual KeyValuePair<string, string> GetCoreFolders(Config.CADVersionHKEY cad)
         {
-            return new KeyValuePair<string, string>(GetCoreFolder(cad.x86HKEY), GetCoreFolder(cad.x64HKEY));
+            return new KeyValuePair<string, string>(GetConfiguredCoreFolder(cad.x86HKEY), GetConfiguredCoreFolder(cad.x64HKEY));
         }
 
         /// <summary>
-        /// Folder of the core installed under key, or null when key is empty or cannot be opened.
+        /// null for a core whose key config leaves empty, else GetCoreFolder.
+        /// </summary>
+        private string GetConfiguredCoreFolder(string key)
+        {
+            return string.IsNullOrEmpty(key) ? null : GetCoreFolder(key);
+        }
+
+        /// <summary>
+        /// Folder of the core installed under key, or null when key cannot be opened.
         /// </summary>
         protected virtual string GetCoreFolder(string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                return null;
-            }
-
             Result<bool> result = RegisterHelper.Instance.OpenMachineHKEYPath(key);
             if (result.State == ResultState.NG)
             {
@@ -148,11 +151,6 @@ namespace AutoUpdate
     {
         protected override string GetCoreFolder(string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                return null;
-            }
-
             Result<List<string>> result = RegisterHelper.Instance.GetProEWorkingFolder(key);
             if (result.State == ResultState.NG)
             {
@@ -170,11 +168,6 @@ namespace AutoUpdate
     {
         protected override string GetCoreFolder(string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                return null;
-            }
-
             Result<string> result = RegisterHelper.Instance.GetAutoCADWorkingFolder(key);
             if (result.State == ResultState.NG)
             {
