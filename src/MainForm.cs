@@ -823,11 +823,17 @@ namespace AutoUpdate
             link.LinkData                       = Language.Instance.GetLanguage("MF_LINK_ADDRESS", lang);
             lnkFirst.Links.Clear();
             lnkFirst.Links.Add(link);
+            // Mono draws a LinkLabel's text only inside the links it measures, which misses text
+            // centred in a wider box, so the link is sized to its text and centred in the box.
+            lnkFirst.AutoSize                   = true;
+            lnkFirst.Left                       = lbNoFoundVer.Left + (lbNoFoundVer.Width - lnkFirst.Width) / 2;
 
             dgvTask.Columns[0].HeaderText       = Language.Instance.GetLanguage("MF_LIST_SERIAL", lang);
             dgvTask.Columns[1].HeaderText       = Language.Instance.GetLanguage("MF_LIST_NAME", lang);
             dgvTask.Columns[2].HeaderText       = Language.Instance.GetLanguage("MF_LIST_VERSION", lang);
             dgvTask.Columns[3].HeaderText       = Language.Instance.GetLanguage("MF_LIST_STATUS", lang);
+            // Mono does not repaint the headers when HeaderText changes.
+            dgvTask.Invalidate();
         }
 
         private void InitLanguageCheck()
