@@ -1312,7 +1312,13 @@ namespace AutoUpdate
         {
             // The task threads report here; the controls are updated on the UI thread, unless the
             // window has closed meanwhile (Mono's DoEvents would take the closing's quit message).
-            if (InvokeRequired) { Invoke(new fnRefreshStatus(OnRefreshStatus), item, status, message); return; }
+            // The wait also ends once the window is gone: Mono never runs a call queued after its loop ended.
+            if (InvokeRequired)
+            {
+                IAsyncResult call = BeginInvoke(new fnRefreshStatus(OnRefreshStatus), item, status, message);
+                while (!call.AsyncWaitHandle.WaitOne(100) && !IsDisposed) { }
+                return;
+            }
             if (IsDisposed) { return; }
             WriteLog(message);
             lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
@@ -1378,6 +1384,8 @@ namespace AutoUpdate
             // Second thread only watches for the NX installer process. It runs alongside the
             // update worker and never touches the task list.
             Program.RunningThread1 = new Thread(new ThreadStart(checkNXprocess));
+            // The poll must not keep the program alive after the window closes.
+            Program.RunningThread1.IsBackground = true;
             Program.RunningThread1.Start();
         }
 
