@@ -56,6 +56,7 @@ namespace AutoUpdate
 
         protected override void OnEnabledChanged(EventArgs e)
         {
+            base.OnEnabledChanged(e);
             RefreshState();
         }
 

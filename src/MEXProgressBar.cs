@@ -29,12 +29,14 @@ namespace AutoUpdate
             e.Graphics.DrawLine(pen, rect.Left, rect.Top, rect.Left, rect.Bottom - 1);
             e.Graphics.DrawLine(pen, rect.Right - 1, rect.Top, rect.Right - 1, rect.Bottom - 1);
             e.Graphics.DrawLine(pen, rect.Left, rect.Bottom - 1, rect.Right - 1, rect.Bottom - 1);
+            pen.Dispose();
             rect.Height -= 4;
             // The bar width scales with Value / Maximum, minus 4 for the margins. Example: width
             // 200, Value 50, Maximum 100 gives 100 - 4 = 96 pixels.
             rect.Width = (int)(rect.Width * ((double)base.Value / (double)this.Maximum)) - 4;
             SolidBrush brush = new SolidBrush(this.ForeColor);
             e.Graphics.FillRectangle(brush, 2, 2, rect.Width, rect.Height);
+            brush.Dispose();
         }
 
         protected override void Dispose(bool disposing)

@@ -1470,7 +1470,7 @@ namespace AutoUpdate
             string strlocalappdata = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             // Turns the local app data path into the roaming one: ...\AppData\Local becomes
             // ...\AppData, and then Roaming plus a fixed folder name is appended.
-            strlocalappdata = strlocalappdata.Replace("\\Local", "");
+            strlocalappdata = System.Text.RegularExpressions.Regex.Replace(strlocalappdata, @"\\Local$", "");
             strlocalappdata = string.Format("{0}\\Roaming\\Bravitro", strlocalappdata);
             if(!Directory.Exists(strlocalappdata))
             {
@@ -1478,10 +1478,11 @@ namespace AutoUpdate
             }
 
             // The file name is the timestamp to the second, so two exports in the same second
-            // target the same file.
+            // target the same file. The earlier one is read-only, so it is made writable first.
             filepath = string.Format("{0}\\{1:yyyyMMddHHmmss}.txt", strlocalappdata, DateTime.Now);
             if (File.Exists(filepath))
             {
+                File.SetAttributes(filepath, FileAttributes.Normal);
                 File.Delete(filepath);
             }
 
@@ -1866,7 +1867,7 @@ namespace AutoUpdate
             int low_build = 7601;
 
             System.Version os_version = System.Environment.OSVersion.Version;
-            if (os_version.Major >= low_major && os_version.Minor >= low_minor && os_version.Build >= low_build)
+            if (os_version >= new System.Version(low_major, low_minor, low_build))
                 return true;
             else
                 return false;

@@ -128,8 +128,8 @@ namespace AutoUpdate
                 else
                 {
                     RegCloseKey(hKeyResult);
+                    result.Value = true;
                 }
-                result.Value = true;
             }
             catch (Exception ex)
             {
@@ -175,7 +175,6 @@ namespace AutoUpdate
                         result.Value = lpData.ToString();
                     }
                 }
-                RegCloseKey(hKey);
             }
             catch (Exception ex)
             {
@@ -415,6 +414,7 @@ namespace AutoUpdate
                             RegCloseKey(key_ptr);
                             result.Value.AddRange(tmp.Value);
                         }
+                        else
                         {
                             RegCloseKey(key_ptr);
                             key_ptr = UIntPtr.Zero;

@@ -59,7 +59,7 @@ namespace AutoUpdate.Tests
                 Control(f, "lnkFirst").Visible, Control(f, "lbNoUpdate").Visible ? Control(f, "lbNoUpdate").Text : "",
                 Control(f, "lbUpdate").Visible, Shown(f, "lbNX") + Shown(f, "lbCatia") + Shown(f, "lbAutoCAD"));
 
-            // Windows older than 7 SP1.
+            // Windows older than 7 SP1; a newer one with minor version 0 passes.
             new Machine();
             Environment.SetEnvironmentVariable("UNAME_RELEASE", "6.1.7600");
             try
@@ -67,6 +67,11 @@ namespace AutoUpdate.Tests
                 using (App app = new App())
                 {
                     Assert.Equal("Windows 7 SP1 or later is required.|False||False|", app.Ui(page));
+                }
+                Environment.SetEnvironmentVariable("UNAME_RELEASE", "10.0.19045");
+                using (App app = new App())
+                {
+                    Assert.Equal("|False||True|lbNX (add-on)lbCatialbAutoCAD", app.Ui(page));
                 }
             }
             finally

@@ -36,11 +36,13 @@ namespace AutoUpdate.Tests
                     Assert.StartsWith("The update did not complete.", app.Answer("MessageBoxForm", "OK"));
                     app.WaitFor((f, a) => !Running(f, a));
 
-                    string[] state = app.Ui((f, a) => new[] { Control(f, "txtLog").Text, Program.StopFlag.ToString(), (string)Control(f, "btExpand").Tag, f.Width.ToString(), Control(f, "lbUpdate").Enabled.ToString() });
+                    // The NX poll goes on after a failed run; it must not keep the program alive once closed.
+                    string[] state = app.Ui((f, a) => new[] { Control(f, "txtLog").Text, Program.StopFlag.ToString(), (string)Control(f, "btExpand").Tag, f.Width.ToString(), Control(f, "lbUpdate").Enabled.ToString(),
+                        (Program.RunningThread1.IsAlive && Program.RunningThread1.IsBackground).ToString() });
                     Assert.Contains("Task GML patch 1.0.1 completed.", state[0]);
                     Assert.Contains("Task GML data 1.0.1 failed with", state[0]);
                     Assert.DoesNotContain("Update version completed.", state[0]);
-                    Assert.Equal(new[] { "True", "EXPANDED", "950", "True" }, state.Skip(1));
+                    Assert.Equal(new[] { "True", "EXPANDED", "950", "True", "True" }, state.Skip(1));
                 }
                 Assert.Equal("1.0.0", machine.Get(Machine.Uninstall + Machine.GML, "DisplayVersion"));
                 Assert.Single(Directory.GetFiles(Path.Combine(data, "Roaming", "Bravitro")));
