@@ -18,7 +18,7 @@ namespace AutoUpdate
         /// </summary>
         public class CADVersionHKEY
         {
-            protected bool m_Isx64KHEYValid = false;
+            protected bool m_Isx64HKEYValid = false;
             protected string m_Name = "";
             protected string m_x86HKEY = "";
             protected string m_x64HKEY = "";
@@ -45,10 +45,10 @@ namespace AutoUpdate
             /// True only when an x64 child was read. LoadCADVersionInfo reads x86 before x64, so an
             /// x64 child always wins over the false set by x86.
             /// </summary>
-            public bool Isx64KHEYValid
+            public bool Isx64HKEYValid
             {
-                get { return m_Isx64KHEYValid; }
-                set { m_Isx64KHEYValid = value; }
+                get { return m_Isx64HKEYValid; }
+                set { m_Isx64HKEYValid = value; }
             }
         }
 
@@ -564,9 +564,7 @@ namespace AutoUpdate
                             "DBG"
                         };
 
-                        var array = new List<string>();
-                        array.AddRange(loggerType);
-                        Logger.Instance.Level = (LOGGER_STATE)array.IndexOf(loggerLevel);
+                        Logger.Instance.Level = (LOGGER_STATE)Array.IndexOf(loggerType, loggerLevel);
                     }
                 }
                 #endregion
@@ -633,10 +631,10 @@ namespace AutoUpdate
                 {
                     // Optional section. When present, its always-OK result becomes the return
                     // value.
-                    XmlNode authotize = doc.SelectSingleNode("config/authorize");
-                    if (authotize != null)
+                    XmlNode authorize = doc.SelectSingleNode("config/authorize");
+                    if (authorize != null)
                     {
-                        result = ReadAuthorize(authotize);
+                        result = ReadAuthorize(authorize);
                     }
                 }
                 #endregion
@@ -672,26 +670,26 @@ namespace AutoUpdate
                     if (item.SelectSingleNode("x86") != null)
                     {
                         vInfo.x86HKEY = item.SelectSingleNode("x86").InnerText;
-                        vInfo.Isx64KHEYValid = false;
+                        vInfo.Isx64HKEYValid = false;
                     }
 
                     if (item.SelectSingleNode("x64") != null)
                     {
                         vInfo.x64HKEY = item.SelectSingleNode("x64").InnerText;
-                        vInfo.Isx64KHEYValid = true;
+                        vInfo.Isx64HKEYValid = true;
                     }
                     // Registered before its add-ons are parsed, so a later add-on error still
                     // leaves this version in m_CADVersion.
                     m_CADVersion.Add(vInfo);
 
                     // load add-on information...
-                    XmlNode cadGMLAddonTask = item.SelectSingleNode("add-on");
+                    XmlNode addonNode = item.SelectSingleNode("add-on");
                     // Add-on packages are optional per CAD version.
-                    if (cadGMLAddonTask != null)
+                    if (addonNode != null)
                     {
                         CADAddon addon = new CADAddon();
                         addon.CAD = vInfo.Name;
-                        XmlNodeList categoryNodeList = cadGMLAddonTask.SelectNodes("CAD");
+                        XmlNodeList categoryNodeList = addonNode.SelectNodes("CAD");
                         foreach (XmlNode category in categoryNodeList)
                         {
                             if (category.Attributes["name"] != null)

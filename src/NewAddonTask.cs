@@ -118,7 +118,7 @@ namespace AutoUpdate
     {
         protected override KeyValuePair<string, string> GetCoreFolders(Config.CADVersionHKEY cad)
         {
-            string key = cad.Isx64KHEYValid ? cad.x64HKEY : cad.x86HKEY;
+            string key = cad.Isx64HKEYValid ? cad.x64HKEY : cad.x86HKEY;
             if (string.IsNullOrEmpty(key))
             {
                 return new KeyValuePair<string, string>(null, null);
