@@ -55,7 +55,7 @@ namespace AutoUpdate
 
         private static UpdateEnv m_Instance = null;
         protected Dictionary<string, bool> m_CADStatus = new Dictionary<string, bool>();
-        protected Dictionary<string, ProgEnv> m_ProgramEvn = new Dictionary<string, ProgEnv>();
+        protected Dictionary<string, ProgEnv> m_ProgramEnv = new Dictionary<string, ProgEnv>();
         protected string m_WorkingFolder = "";
 
         private UpdateEnv()
@@ -115,9 +115,9 @@ namespace AutoUpdate
             // ever set.
             Result<bool> result = new Result<bool>();
 
-            foreach (string key in m_ProgramEvn.Keys)
+            foreach (string key in m_ProgramEnv.Keys)
             {
-                ProgEnv prog = m_ProgramEvn[key];
+                ProgEnv prog = m_ProgramEnv[key];
                 Config.ProgConfig config = prog.Program;
 
                 // The CAD name match uses Equals, so it is case-sensitive. Entries added by
@@ -139,9 +139,9 @@ namespace AutoUpdate
         public Result<ProgEnv> GetProgramEnv(string name)
         {
             Result<ProgEnv> result = new Result<ProgEnv>();
-            if ( m_ProgramEvn.ContainsKey(name))
+            if ( m_ProgramEnv.ContainsKey(name))
             {
-                result.Value = m_ProgramEvn[name];
+                result.Value = m_ProgramEnv[name];
             }
             else
             {
@@ -162,9 +162,9 @@ namespace AutoUpdate
             // Always returns a list, empty when nothing matches, and never an error.
             result.Value = new List<ProgEnv>();
 
-            foreach (string key in m_ProgramEvn.Keys)
+            foreach (string key in m_ProgramEnv.Keys)
             {
-                ProgEnv prog = m_ProgramEvn[key];
+                ProgEnv prog = m_ProgramEnv[key];
 
                 if (prog.IsInstall && prog.Program.CAD.Equals(name))
                 {
@@ -272,7 +272,7 @@ namespace AutoUpdate
                 // Config.Instance.Programs.
                 if ( resultCheck.State == ResultState.OK)
                 {
-                    m_ProgramEvn.Add(resultCheck.Value.Program.Key, resultCheck.Value);
+                    m_ProgramEnv.Add(resultCheck.Value.Program.Key, resultCheck.Value);
                 }
                 else
                 {
@@ -294,11 +294,11 @@ namespace AutoUpdate
             ProgEnv env = new ProgEnv();
             env.Program = prog;
 
-            string progUID = "";
+            string progHKEY = "";
             if ( !Program.Is64bitSystem)
             {
                 //32 system
-                progUID = string.Format("{0}{1}", Config.Instance.x86Installer, prog.UID);
+                progHKEY = string.Format("{0}{1}", Config.Instance.x86Installer, prog.UID);
 
                 if (prog.Category == Config.ProgConfig.ProgramCategory.GML)
                 {
@@ -315,7 +315,7 @@ namespace AutoUpdate
                 if (prog.CoreType == Config.ProgConfig.CoreDigital.Core_64bit)
                 {
                     //64
-                    progUID = string.Format("{0}{1}", Config.Instance.x64Installer, prog.UID);
+                    progHKEY = string.Format("{0}{1}", Config.Instance.x64Installer, prog.UID);
                     if (prog.Category == Config.ProgConfig.ProgramCategory.GML)
                     {
                         string.Format("{0}{1}", Config.Instance.x64Installer, Config.Instance.GMLUID);
@@ -328,7 +328,7 @@ namespace AutoUpdate
                 else
                 {
                     //32
-                    progUID = string.Format("{0}{1}", Config.Instance.x86Installer, prog.UID);
+                    progHKEY = string.Format("{0}{1}", Config.Instance.x86Installer, prog.UID);
 
                     if (prog.Category == Config.ProgConfig.ProgramCategory.GML)
                     {
@@ -341,7 +341,7 @@ namespace AutoUpdate
                 }
             }
 
-            Result<bool> resultOpen = RegisterHelper.Instance.OpenMachineHKEYPath(progUID);
+            Result<bool> resultOpen = RegisterHelper.Instance.OpenMachineHKEYPath(progHKEY);
             // A failed open or a missing key means not installed. The environment is still
             // returned, with IsInstall false and Version empty.
             if (resultOpen.State == ResultState.NG || !resultOpen.Value)
@@ -352,7 +352,7 @@ namespace AutoUpdate
             {
                 env.IsInstall = true;
                 //Get Version
-                Result<string> resultGetVersion= RegisterHelper.Instance.GetMachineValue(progUID, "DisplayVersion");
+                Result<string> resultGetVersion= RegisterHelper.Instance.GetMachineValue(progHKEY, "DisplayVersion");
                 if ( resultGetVersion.State == ResultState.OK)
                 {
                     env.Version = resultGetVersion.Value;
@@ -360,7 +360,7 @@ namespace AutoUpdate
             }
 
             //Get install folder
-            Result<string> resultInstallFolder = RegisterHelper.Instance.GetMachineValue(progUID, "InstallLocation");
+            Result<string> resultInstallFolder = RegisterHelper.Instance.GetMachineValue(progHKEY, "InstallLocation");
             // InstallLocation is read even when the program is not installed. On a failed read
             // InstallFolder stays empty; otherwise surrounding whitespace is trimmed.
             if (resultInstallFolder.State == ResultState.OK)
