@@ -108,15 +108,15 @@ namespace AutoUpdate
                         {
                             if (!att.Name.Equals("key"))
                             {
-                                string key1 = att.Name;
+                                string lang = att.Name;
                                 string value = att.Value;
-                                if (values.ContainsKey(key1))
+                                if (values.ContainsKey(lang))
                                 {
-                                    values[key1] = value;
+                                    values[lang] = value;
                                 }
                                 else
                                 {
-                                    values.Add(key1, value);
+                                    values.Add(lang, value);
                                 }
                             }
                         }

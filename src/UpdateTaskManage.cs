@@ -122,14 +122,13 @@ namespace AutoUpdate
                 result.SetError(string.Format("Not found program [{0}] update steps with version [{1}]. ", prog.Name, version));
                 return result;
             }
-            string tmp_steps = prog.Steps[version].StepValue;
-            string[] tasks = tmp_steps.Split(',');
+            string[] tasks = prog.Steps[version].StepValue.Split(',');
             foreach (string task in tasks)
             {
                 if (task.IndexOf('|') != -1)
                 {
                     string[] parallel_tasks = task.Split('|');
-                    ParallelTask sync_task = new ParallelTask();
+                    ParallelTask parallel_task = new ParallelTask();
                     foreach (string pt in parallel_tasks)
                     {
                         int task_no = 0;
@@ -142,7 +141,7 @@ namespace AutoUpdate
                             }
                             else
                             {
-                                sync_task.AddTask(tmp_task_result.Value);
+                                parallel_task.AddTask(tmp_task_result.Value);
                             }
                         }
                         else
@@ -151,9 +150,9 @@ namespace AutoUpdate
                         }
                     }
                     // A group whose members all failed to resolve is dropped.
-                    if (sync_task.Count > 0)
+                    if (parallel_task.Count > 0)
                     {
-                        result.Value.Add(sync_task);
+                        result.Value.Add(parallel_task);
                     }
                 }
                 else
