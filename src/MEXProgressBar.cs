@@ -33,7 +33,7 @@ namespace AutoUpdate
             rect.Height -= 4;
             // The bar width scales with Value / Maximum, minus 4 for the margins. Example: width
             // 200, Value 50, Maximum 100 gives 100 - 4 = 96 pixels.
-            rect.Width = (int)(rect.Width * ((double)base.Value / (double)this.Maximum)) - 4;
+            rect.Width = (int)(rect.Width * ((double)base.Value / this.Maximum)) - 4;
             SolidBrush brush = new SolidBrush(this.ForeColor);
             e.Graphics.FillRectangle(brush, 2, 2, rect.Width, rect.Height);
             brush.Dispose();
