@@ -633,7 +633,7 @@ namespace AutoUpdate
             this.lbHelp.TabIndex = 1;
             this.lbHelp.Text = "帮助";
             this.lbHelp.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbHelp.Click += new System.EventHandler(this.lnkHelp_LinkClicked);
+            this.lbHelp.Click += new System.EventHandler(this.lbHelp_Click);
             // 
             // MainForm
             // 
@@ -739,8 +739,7 @@ namespace AutoUpdate
 
         private void OnCADChecked(object sender, EventArgs e)
         {
-            bool bEnable = false;
-            bEnable = lbNX.Checked || lbSolidWorks.Checked || lbCatia.Checked || lbProE.Checked || lbAutoCAD.Checked;
+            bool bEnable = lbNX.Checked || lbSolidWorks.Checked || lbCatia.Checked || lbProE.Checked || lbAutoCAD.Checked;
 
             // Update is enabled when any CAD box is checked or tasks are already queued.
             bEnable = bEnable || UpdateTaskManage.Instance.Tasks.Count > 0;
@@ -828,10 +827,10 @@ namespace AutoUpdate
             lnkFirst.AutoSize                   = true;
             lnkFirst.Left                       = lbNoFoundVer.Left + (lbNoFoundVer.Width - lnkFirst.Width) / 2;
 
-            dgvTask.Columns[0].HeaderText       = Language.Instance.GetLanguage("MF_LIST_SERIAL", lang);
-            dgvTask.Columns[1].HeaderText       = Language.Instance.GetLanguage("MF_LIST_NAME", lang);
-            dgvTask.Columns[2].HeaderText       = Language.Instance.GetLanguage("MF_LIST_VERSION", lang);
-            dgvTask.Columns[3].HeaderText       = Language.Instance.GetLanguage("MF_LIST_STATUS", lang);
+            dgvTask.Columns[TASK_SERIAL_COL].HeaderText = Language.Instance.GetLanguage("MF_LIST_SERIAL", lang);
+            dgvTask.Columns[TASK_NAME_COL].HeaderText = Language.Instance.GetLanguage("MF_LIST_NAME", lang);
+            dgvTask.Columns[TASK_VERSION_COL].HeaderText = Language.Instance.GetLanguage("MF_LIST_VERSION", lang);
+            dgvTask.Columns[TASK_STATUS_COL].HeaderText = Language.Instance.GetLanguage("MF_LIST_STATUS", lang);
             // Mono does not repaint the headers when HeaderText changes.
             dgvTask.Invalidate();
         }
@@ -1237,7 +1236,7 @@ namespace AutoUpdate
 
             picture.BackColor = Color.Transparent;
 
-            int x, y, lastcellx, ALIGN_WIDTH_OF_ROW;
+            int x, y, lastcellx, rowTop;
             // Mono never sets FirstDisplayedCell; the first shown row and column give the same cell.
             DataGridViewCell first = dgvTask.FirstDisplayedCell ?? dgvTask[dgvTask.FirstDisplayedScrollingColumnIndex, dgvTask.FirstDisplayedScrollingRowIndex];
 
@@ -1255,11 +1254,11 @@ namespace AutoUpdate
             {
                 lastcellx = lastcellx + row.Cells[i].Size.Width;
             }
-            ALIGN_WIDTH_OF_ROW = y + row.Height * row.Index;
+            rowTop = y + row.Height * row.Index;
 
             picture.Visible = true;
             picture.Left = lastcellx + (row.Cells[TASK_STATUS_COL].Size.Width - STATUS_IMAGE_WIDTH) / 2;
-            picture.Top = ALIGN_WIDTH_OF_ROW + (row.Cells[TASK_STATUS_COL].Size.Height - STATUS_IMAGE_HEIGHT) / 2;
+            picture.Top = rowTop + (row.Cells[TASK_STATUS_COL].Size.Height - STATUS_IMAGE_HEIGHT) / 2;
             // A row scrolled above the first visible row gets a top inside or above the header, so
             // its image is hidden rather than drawn over the header.
             if (picture.Top < dgvTask.ColumnHeadersHeight)
@@ -1383,10 +1382,10 @@ namespace AutoUpdate
 
             // Second thread only watches for the NX installer process. It runs alongside the
             // update worker and never touches the task list.
-            Program.RunningThread1 = new Thread(new ThreadStart(checkNXprocess));
+            Program.CheckNXThread = new Thread(new ThreadStart(checkNXprocess));
             // The poll must not keep the program alive after the window closes.
-            Program.RunningThread1.IsBackground = true;
-            Program.RunningThread1.Start();
+            Program.CheckNXThread.IsBackground = true;
+            Program.CheckNXThread.Start();
         }
 
         private void checkNXprocess()
@@ -1563,9 +1562,9 @@ namespace AutoUpdate
             // ReleaseCheckBoxStatus restores from this and throws KeyNotFoundException if it never
             // ran.
             SaveCheckBoxStatus();
-            List<string> listMutlVerAddon = new List<string>();
+            List<string> listMultiVerAddon = new List<string>();
             List<Config.CADAddon.CADAddonItem> listSingleVerAddon = new List<Config.CADAddon.CADAddonItem>();
-            // find if some addon is muti version
+            // find if some addon is multi version
             string []cads = new string[5] { "SolidWorks", "Catia", "ProE-CREO", "AutoCAD", "NX" };
             {
                 foreach (string cad in cads)
@@ -1583,7 +1582,7 @@ namespace AutoUpdate
                         // exactly one version is queued directly, and one with none is skipped.
                         if (cd.Items.Count > 1)
                         {
-                            listMutlVerAddon.Add(cd.CAD);
+                            listMultiVerAddon.Add(cd.CAD);
                         }
                         else if (cd.Items.Count == 1)
                         {
@@ -1597,11 +1596,11 @@ namespace AutoUpdate
                 }
             }
             {
-                if(listMutlVerAddon.Count > 0)
+                if(listMultiVerAddon.Count > 0)
                 {
                     // select one version
                     VersionSelFrom vs = new VersionSelFrom();
-                    if (vs.ShowSelectVersionDialog(listMutlVerAddon) == DialogResult.OK)
+                    if (vs.ShowSelectVersionDialog(listMultiVerAddon) == DialogResult.OK)
                     {
                         foreach(Config.CADAddon.CADAddonItem item in vs.SelectedItems)
                         {
@@ -1702,14 +1701,13 @@ namespace AutoUpdate
             }
         }
 
-        private void lnkHelp_LinkClicked(object sender, EventArgs e)
+        private void lbHelp_Click(object sender, EventArgs e)
         {
             int openOK = 0;
             string linkaddrs = Language.Instance.GetLanguage("MF_HELP_VALUE", Program.CurrentLanguage);
-            string oldlink = linkaddrs;
             // MF_HELP_VALUE lists '|'-separated file names under the help folder. Each is tried in
             // turn, and the first that opens ends the loop.
-            string[] addrs = oldlink.Split('|');
+            string[] addrs = linkaddrs.Split('|');
             for (int i = 0; i < addrs.Length; i++)
             {
                 linkaddrs = string.Format("{0}\\help\\{1}", Application.StartupPath, addrs[i]);

@@ -19,7 +19,7 @@ namespace AutoUpdate
         /// </summary>
         public static bool StopFlag = false;
         public static Thread RunningThread = null;
-        public static Thread RunningThread1 = null;
+        public static Thread CheckNXThread = null;
 
         [STAThread]
         public static void Main()

@@ -264,9 +264,9 @@ namespace AutoUpdate.Tests
                 Program.RunningThread.Abort();
                 Program.RunningThread.Join(10000);
             }
-            if (Program.RunningThread1 != null)
+            if (Program.CheckNXThread != null)
             {
-                Program.RunningThread1.Abort();
+                Program.CheckNXThread.Abort();
             }
             if (m_Form.IsHandleCreated)
             {

@@ -38,7 +38,7 @@ namespace AutoUpdate.Tests
 
                     // The NX poll goes on after a failed run; it must not keep the program alive once closed.
                     string[] state = app.Ui((f, a) => new[] { Control(f, "txtLog").Text, Program.StopFlag.ToString(), (string)Control(f, "btExpand").Tag, f.Width.ToString(), Control(f, "lbUpdate").Enabled.ToString(),
-                        (Program.RunningThread1.IsAlive && Program.RunningThread1.IsBackground).ToString() });
+                        (Program.CheckNXThread.IsAlive && Program.CheckNXThread.IsBackground).ToString() });
                     Assert.Contains("Task GML patch 1.0.1 completed.", state[0]);
                     Assert.Contains("Task GML data 1.0.1 failed with", state[0]);
                     Assert.DoesNotContain("Update version completed.", state[0]);
