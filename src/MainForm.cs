@@ -139,7 +139,7 @@ namespace AutoUpdate
         private MEXLable lbCatia;
         private MEXLable lbAutoCAD;
         private MEXLable lbProE;
-        private Label lbPersent;
+        private Label lbPercent;
         private MEXLable lbLog;
         private MEXLable lbUpdate;
         private DataGridViewTextBoxColumn colSerialNo;
@@ -186,7 +186,7 @@ namespace AutoUpdate
             this.btExpand = new System.Windows.Forms.Button();
             this.lbSelectCAD = new System.Windows.Forms.Label();
             this.lbLine = new System.Windows.Forms.Label();
-            this.lbPersent = new System.Windows.Forms.Label();
+            this.lbPercent = new System.Windows.Forms.Label();
             this.picLogo = new System.Windows.Forms.PictureBox();
             this.lbNoFoundVer = new System.Windows.Forms.Label();
             this.lnkFirst = new System.Windows.Forms.LinkLabel();
@@ -329,16 +329,16 @@ namespace AutoUpdate
             this.lbLine.TabIndex = 15;
             this.lbLine.Text = "label4";
             // 
-            // lbPersent
+            // lbPercent
             // 
-            this.lbPersent.Font = new System.Drawing.Font("微软雅黑", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            this.lbPersent.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(1)))), ((int)(((byte)(115)))), ((int)(((byte)(199)))));
-            this.lbPersent.Location = new System.Drawing.Point(320, 415);
-            this.lbPersent.Name = "lbPersent";
-            this.lbPersent.Size = new System.Drawing.Size(82, 34);
-            this.lbPersent.TabIndex = 18;
-            this.lbPersent.Text = "0/10";
-            this.lbPersent.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.lbPercent.Font = new System.Drawing.Font("微软雅黑", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            this.lbPercent.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(1)))), ((int)(((byte)(115)))), ((int)(((byte)(199)))));
+            this.lbPercent.Location = new System.Drawing.Point(320, 415);
+            this.lbPercent.Name = "lbPercent";
+            this.lbPercent.Size = new System.Drawing.Size(82, 34);
+            this.lbPercent.TabIndex = 18;
+            this.lbPercent.Text = "0/10";
+            this.lbPercent.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // picLogo
             // 
@@ -651,7 +651,7 @@ namespace AutoUpdate
             this.Controls.Add(this.picLogo);
             this.Controls.Add(this.lbUpdate);
             this.Controls.Add(this.lbLog);
-            this.Controls.Add(this.lbPersent);
+            this.Controls.Add(this.lbPercent);
             this.Controls.Add(this.lbProE);
             this.Controls.Add(this.lbAutoCAD);
             this.Controls.Add(this.lbCatia);
@@ -997,7 +997,7 @@ namespace AutoUpdate
                     && lbNX.TabIndex == 99 | lbNX.Visible == false && lbSolidWorks.TabIndex == 99 | lbSolidWorks.Visible == false
                     && lbProE.TabIndex == 99 | lbProE.Visible == false)
                 {
-                    lbPersent.Visible = false;
+                    lbPercent.Visible = false;
                     progress.Visible = false;
                     lbAutoCAD.Visible = false;
                     lbCatia.Visible = false;
@@ -1104,7 +1104,7 @@ namespace AutoUpdate
             #endregion
 
             // Label format is "completed / shown", e.g. "0 / 4" before any task runs.
-            lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
+            lbPercent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
             Logger.Instance.Write(LOGGER_STATE.State_Information, "Load tasks completed.");
         }
 
@@ -1277,8 +1277,8 @@ namespace AutoUpdate
                 progress.Maximum = UpdateTaskManage.Instance.Tasks.Count;
                 progress.Minimum = 0;
                 progress.Value = 0;
-                lbPersent.Visible = true;
-                lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
+                lbPercent.Visible = true;
+                lbPercent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
                 Application.DoEvents();
             }
             catch (Exception) { }
@@ -1292,7 +1292,7 @@ namespace AutoUpdate
                 // full.
                 progress.Value += 1;
 
-                lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
+                lbPercent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
             }
             catch (Exception) { }
         }
@@ -1320,7 +1320,7 @@ namespace AutoUpdate
             }
             if (IsDisposed) { return; }
             WriteLog(message);
-            lbPersent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
+            lbPercent.Text = string.Format("{0} / {1}", UpdateTaskManage.Instance.GetCompletedShowTasks(), UpdateTaskManage.Instance.GetShowTasks());
             if (item != null)
             {
                 DataGridViewRow row = item as DataGridViewRow;
@@ -1740,7 +1740,7 @@ namespace AutoUpdate
             lbCatia.Visible = false;
             lbAutoCAD.Visible = false;
             lbProE.Visible = false;
-            lbPersent.Visible = false;
+            lbPercent.Visible = false;
             progress.Visible = false;
             lbUpdate.Visible = false;
             btExpand.Visible = false;
@@ -1758,7 +1758,7 @@ namespace AutoUpdate
             lbCatia.Visible = false;
             lbAutoCAD.Visible = false;
             lbProE.Visible = false;
-            lbPersent.Visible = false;
+            lbPercent.Visible = false;
             progress.Visible = false;
             lbUpdate.Visible = false;
             btExpand.Visible = false;

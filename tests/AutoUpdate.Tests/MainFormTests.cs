@@ -134,7 +134,7 @@ namespace AutoUpdate.Tests
             {
                 string[] rows = app.Ui((f, a) => ((DataGridView)Control(f, "dgvTask")).Rows.Cast<DataGridViewRow>()
                     .Select(r => string.Join("|", r.Cells[0].Value, r.Cells[1].Value, r.Cells[2].Value, ((PictureBox)r.Cells[3].Tag).Visible, ((PictureBox)r.Cells[3].Tag).Image != null))
-                    .Concat(new[] { Control(f, "lbPersent").Text }).ToArray());
+                    .Concat(new[] { Control(f, "lbPercent").Text }).ToArray());
                 Assert.Equal(new[] { "  1|GML patch 1.0.1|1.0.1|True|True", "  2|GML data 1.0.1|1.0.1|True|True", "0 / 2" }, rows);
             }
         }
