@@ -391,7 +391,7 @@ namespace AutoUpdate
         protected string m_GPLUID = "";
         protected bool m_GMLInstalled = false;
         protected bool m_GPLInstalled = false;
-        protected string m_RefrenceAddress = "";
+        protected string m_ReferenceAddress = "";
 
         /// <summary>
         /// Filled using ProgConfig.Key, so a program with a CAD value is stored under Name_GML or
@@ -470,10 +470,10 @@ namespace AutoUpdate
             set { m_GPLInstalled = value; }
         }
 
-        public string RefrenceAddress
+        public string ReferenceAddress
         {
-            get { return m_RefrenceAddress; }
-            set { m_RefrenceAddress = value; }
+            get { return m_ReferenceAddress; }
+            set { m_ReferenceAddress = value; }
         }
 
         public Dictionary<string, ProgConfig> Programs
