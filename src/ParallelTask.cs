@@ -62,11 +62,11 @@ namespace AutoUpdate
             {
                 // One thread per child. Start returns only after all of them finish, so the
                 // caller's thread is blocked meanwhile.
-                Thread t1 = new Thread(WorkingThread);
+                Thread thread = new Thread(WorkingThread);
                 // += keeps the callback given through OnRefreshStatus. That setter assigns and
                 // would drop this counter, so it must run before Start.
                 task.OnRefreshStatus += OnTaskRefreshStatus;
-                t1.Start(task);
+                thread.Start(task);
             }
 
             m_CompletedEvent.WaitOne();

@@ -303,10 +303,10 @@ namespace AutoUpdate
                 // text shown is the Value of its result.
                 case Config.TaskConfig.TaskType.AUTH:
                     //获取校验命令
-                    Result<string> resultPwd = AuthTask.ExecuteAuth(m_Command);
+                    Result<string> resultAuth = AuthTask.ExecuteAuth(m_Command);
                     if (m_RefreshStatus != null)
                     {
-                        m_RefreshStatus(m_RowItem, TaskStatus.OK, resultPwd.Value);
+                        m_RefreshStatus(m_RowItem, TaskStatus.OK, resultAuth.Value);
                     }
 
                     m_IsCompleted = true;
