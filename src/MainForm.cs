@@ -1141,7 +1141,7 @@ namespace AutoUpdate
 
             // The name column takes the width the other shown columns leave. Grid 536, serial 40,
             // and version and status at the 100 default give 536 - 40 - 100 - 100 - 3 = 293.
-            dgvTask.Columns[TASK_NAME_COL].Width = dgvTask.Width - dgvTask.Columns[TASK_SERIAL_COL].Width - dgvTask.Columns[TASK_VERSION_COL].Width - dgvTask.Columns[TASK_STATUS_COL].Width - 3;
+            dgvTask.Columns[TASK_NAME_COL].Width = dgvTask.Width - dgvTask.Columns[TASK_SERIAL_COL].Width - dgvTask.Columns[TASK_VERSION_COL].Width - dgvTask.Columns[TASK_STATUS_COL].Width - GRIDVIEW_MARGIN;
 
             try
             {
