@@ -1588,8 +1588,7 @@ namespace AutoUpdate
                         {
                             foreach (string item in cd.Items.Keys)
                             {
-                                Config.CADAddon.CADAddonItem itemContent = cd.Items[item];
-                                listSingleVerAddon.Add(itemContent);
+                                listSingleVerAddon.Add(cd.Items[item]);
                             }
                         }
                     }

@@ -118,11 +118,10 @@ namespace AutoUpdate
             foreach (string key in m_ProgramEnv.Keys)
             {
                 ProgEnv prog = m_ProgramEnv[key];
-                Config.ProgConfig config = prog.Program;
 
                 // The CAD name match uses Equals, so it is case-sensitive. Entries added by
                 // Initialize always have Program set.
-                if (config.CAD.Equals(name) && prog.IsInstall)
+                if (prog.Program.CAD.Equals(name) && prog.IsInstall)
                 {
                     result.Value = true;
                     break;
