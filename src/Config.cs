@@ -586,8 +586,8 @@ namespace AutoUpdate
 
                 // Installed reflects only whether the node exists. A present but empty node still
                 // counts as installed, with an empty UID.
-                XmlNode emNode = doc.SelectSingleNode("config/updater/installer/GML");
-                if (emNode == null)
+                XmlNode uidNode = doc.SelectSingleNode("config/updater/installer/GML");
+                if (uidNode == null)
                 {
                     m_GMLInstalled = false;
                     Logger.Instance.Write(LOGGER_STATE.State_Warnning, "Not found GML's UID information.");
@@ -595,11 +595,11 @@ namespace AutoUpdate
                 else
                 {
                     m_GMLInstalled = true;
-                    m_GMLUID = emNode.InnerText.Trim();
+                    m_GMLUID = uidNode.InnerText.Trim();
                 }
 
-                emNode = doc.SelectSingleNode("config/updater/installer/GPL");
-                if (emNode == null)
+                uidNode = doc.SelectSingleNode("config/updater/installer/GPL");
+                if (uidNode == null)
                 {
                     Logger.Instance.Write(LOGGER_STATE.State_Warnning, "Not found GPL's UID information.");
                     m_GPLInstalled = false;
@@ -607,7 +607,7 @@ namespace AutoUpdate
                 else
                 {
                     m_GPLInstalled = true;
-                    m_GPLUID = emNode.InnerText.Trim();
+                    m_GPLUID = uidNode.InnerText.Trim();
                 }
                 #endregion
 
