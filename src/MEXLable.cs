@@ -23,7 +23,7 @@ namespace AutoUpdate
         /// <summary>
         /// Button colour while the pointer is inside but not pressed.
         /// </summary>
-        protected Color m_MouseDownColor = Color.FromArgb(255, 79, 176, 247);
+        protected Color m_MouseInColor = Color.FromArgb(255, 79, 176, 247);
         protected Color m_BackColor = Color.FromArgb(255, 47, 137, 252);
         protected Color m_SelectColor = Color.FromArgb(255, 79, 176, 247); 
 
@@ -226,7 +226,7 @@ namespace AutoUpdate
                     }
                     else
                     {
-                        this.BackColor = m_MouseDownColor;
+                        this.BackColor = m_MouseInColor;
                     }
                     return;
                 }
