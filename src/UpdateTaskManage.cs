@@ -128,7 +128,7 @@ namespace AutoUpdate
                 if (task.IndexOf('|') != -1)
                 {
                     string[] parallel_tasks = task.Split('|');
-                    ParallelTask parallel_task = new ParallelTask();
+                    ParallelTask parallel_group = new ParallelTask();
                     foreach (string pt in parallel_tasks)
                     {
                         int task_no = 0;
@@ -141,7 +141,7 @@ namespace AutoUpdate
                             }
                             else
                             {
-                                parallel_task.AddTask(tmp_task_result.Value);
+                                parallel_group.AddTask(tmp_task_result.Value);
                             }
                         }
                         else
@@ -150,9 +150,9 @@ namespace AutoUpdate
                         }
                     }
                     // A group whose members all failed to resolve is dropped.
-                    if (parallel_task.Count > 0)
+                    if (parallel_group.Count > 0)
                     {
-                        result.Value.Add(parallel_task);
+                        result.Value.Add(parallel_group);
                     }
                 }
                 else
